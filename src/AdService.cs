@@ -4,6 +4,18 @@ using System.Text.Json;
 namespace AlveRa;
 
 /// <summary>
+/// Reply of ads_config.php for the user's plan. AdConfig may be absent.
+/// </summary>
+public class AdsApiResponse
+{
+    [System.Text.Json.Serialization.JsonPropertyName("show_ads")]
+    public bool ShowAds { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("ad_config")]
+    public AdConfigInfo? AdConfig { get; set; }
+}
+
+/// <summary>
 /// Defaults apply to any key missing from the JSON: a 10 second timer and a frequency of 1.
 /// </summary>
 public class AdConfigInfo

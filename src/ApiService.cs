@@ -27,6 +27,30 @@ public class ApiResponse
 
     [System.Text.Json.Serialization.JsonPropertyName("server_time")]
     public string? ServerTime { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("user_info")]
+    public UserInfo? UserInfo { get; set; }
+}
+
+/// <summary>
+/// The account returned by the status call. Either date may be empty.
+/// </summary>
+public class UserInfo
+{
+    [System.Text.Json.Serialization.JsonPropertyName("nombre")]
+    public string Nombre { get; set; } = string.Empty;
+
+    [System.Text.Json.Serialization.JsonPropertyName("email")]
+    public string Email { get; set; } = string.Empty;
+
+    [System.Text.Json.Serialization.JsonPropertyName("plan")]
+    public string Plan { get; set; } = string.Empty;
+
+    [System.Text.Json.Serialization.JsonPropertyName("fecha_expiracion")]
+    public string? FechaExpiracion { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("fecha_fin_plan")]
+    public string? FechaFinPlan { get; set; }
 }
 
 /// <summary>

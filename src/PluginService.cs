@@ -28,6 +28,18 @@ public class PluginItemInfo
 }
 
 /// <summary>
+/// Reply of plugins_update.php: the latest version of each plugin, keyed by plugin name.
+/// </summary>
+public class PluginApiResponse
+{
+    [System.Text.Json.Serialization.JsonPropertyName("status")]
+    public string Status { get; set; } = string.Empty;
+
+    [System.Text.Json.Serialization.JsonPropertyName("data")]
+    public Dictionary<string, PluginItemInfo>? Data { get; set; }
+}
+
+/// <summary>
 /// Holds the installed version string, keyed by plugin name, for comparing against
 /// PluginItemInfo.Version.
 /// </summary>
