@@ -59,10 +59,13 @@ public class UserInfo
 /// </summary>
 public class ApiService
 {
-    private const string ApiBaseUrl = "https://services.alvera.example/";
-    private const string LoginApiUrl = "https://services.alvera.example/login.php";
-    private const string StatusApiUrl = "https://services.alvera.example/status.php";
-    private const string RegisterApiUrl = "https://services.alvera.example/register_api.php";
+    /// <summary>
+    /// The service's address: ALVERA_API_URL when set, read on each call.
+    /// </summary>
+    private static string ApiBaseUrl => Environment.GetEnvironmentVariable("ALVERA_API_URL") ?? "https://services.alvera.example/";
+    private static string LoginApiUrl => ApiBaseUrl + "login.php";
+    private static string StatusApiUrl => ApiBaseUrl + "status.php";
+    private static string RegisterApiUrl => ApiBaseUrl + "register_api.php";
     /// <summary>
     /// One static HttpClient shared by all instances, so sockets are reused across calls.
     /// </summary>
@@ -165,7 +168,7 @@ public async Task<RegisterResponse> SendVerificationCodeAsync(string email)
             var jsonPayload = JsonSerializer.Serialize(new { email = email });
             var httpContent = new StringContent(jsonPayload, Encoding.UTF8, "application/json");
 
-            var response = await client.PostAsync("https://services.alvera.example/register_api.php?action=send_code", httpContent);
+            var response = await client.PostAsync(RegisterApiUrl + "?action=send_code", httpContent);
             var jsonString = await response.Content.ReadAsStringAsync();
 
             var result = JsonSerializer.Deserialize<RegisterResponse>(jsonString);
@@ -196,7 +199,7 @@ public async Task<RegisterResponse> SendVerificationCodeAsync(string email)
             });
             var httpContent = new StringContent(jsonPayload, Encoding.UTF8, "application/json");
 
-            var response = await client.PostAsync("https://services.alvera.example/register_api.php?action=register", httpContent);
+            var response = await client.PostAsync(RegisterApiUrl + "?action=register", httpContent);
             var jsonString = await response.Content.ReadAsStringAsync();
 
             var result = JsonSerializer.Deserialize<RegisterResponse>(jsonString);
