@@ -1242,11 +1242,11 @@ namespace AlveRa
                         string safeArtist = SafeArg(artist);
 
                         // The input is opened twice. The -ss before the first -i applies only to
-                        // that input, so audio starts at second 1 while the second input supplies
-                        // the first video frame. That frame is encoded as MJPEG and tagged as the
-                        // attached cover picture. ID3v2.3 is written.
+                        // that input: the whole audio comes from the second input, and the cover is
+                        // the frame at second 1 of the first. That frame is encoded as MJPEG and
+                        // tagged as the attached cover picture. ID3v2.3 is written.
                         string convArgs = $"-ss 00:00:01 -i \"{inputPath}\" -i \"{inputPath}\" " +
-                                          $"-map 0:a:0 -map 1:v:0 -c:a libmp3lame -b:a {selectedQualityTag} -ar 44100 " +
+                                          $"-map 1:a:0 -map 0:v:0 -c:a libmp3lame -b:a {selectedQualityTag} -ar 44100 " +
                                           $"-c:v mjpeg -disposition:v:0 attached_pic " +
                                           $"-metadata:s:v title=\"Album cover\" -metadata:s:v comment=\"Cover (front)\" " +
                                           $"-metadata title=\"{safeTitle}\" " +
