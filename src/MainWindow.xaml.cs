@@ -61,6 +61,9 @@ namespace AlveRa
         // Token guardado de forma segura / User roaming settings
         private static readonly string RoamingFolder = GetRoamingDataFolder();
 
+        // Dirección de los servidores del programa; ALVERA_API_URL la sustituye
+        private static string ServerBaseUrl => Environment.GetEnvironmentVariable("ALVERA_API_URL") ?? "https://alvera.com/";
+
         /// <summary>
         /// These instance paths read the static RoamingFolder, which is always set before any
         /// instance exists.
@@ -139,7 +142,7 @@ namespace AlveRa
             {
                 using (HttpClient client = new HttpClient())
                 {
-                    string url = $"https://alvera.com/api/ads_config.php?plan={Uri.EscapeDataString(plan)}";
+                    string url = $"{ServerBaseUrl}api/ads_config.php?plan={Uri.EscapeDataString(plan)}";
                     string response = await client.GetStringAsync(url);
                     _adsConfig = JsonSerializer.Deserialize<AdsApiResponse>(response);
                 }
@@ -184,7 +187,7 @@ namespace AlveRa
                     // The user name is read back from the welcome text, so it depends on the exact
                     // "¡Bienvenido, X!" format set during login. A guest session sends "Invitado".
                     string user = TxtWelcome.Text.Replace("¡Bienvenido, ", "").Replace("!", "");
-                    string url = $"https://alvera.com/api/download_register.php?user={Uri.EscapeDataString(user)}&email={Uri.EscapeDataString(_currentUserEmail)}&type={Uri.EscapeDataString(type)}&filename={Uri.EscapeDataString(filename)}";
+                    string url = $"{ServerBaseUrl}api/download_register.php?user={Uri.EscapeDataString(user)}&email={Uri.EscapeDataString(_currentUserEmail)}&type={Uri.EscapeDataString(type)}&filename={Uri.EscapeDataString(filename)}";
                     string response = await client.GetStringAsync(url);
                     using var doc = JsonDocument.Parse(response);
                     // When the server sends a total, it replaces the local count instead of being
@@ -221,7 +224,7 @@ namespace AlveRa
                 using (HttpClient client = new HttpClient())
                 {
                     client.DefaultRequestHeaders.UserAgent.ParseAdd("C# App");
-                    string response = await client.GetStringAsync("https://alvera.com/plugins_update.php");
+                    string response = await client.GetStringAsync(ServerBaseUrl + "plugins_update.php");
                     var remoteData = JsonSerializer.Deserialize<PluginApiResponse>(response);
 
                     string configPath = Path.Combine(RoamingFolder, "plugins_config.json");

@@ -12,7 +12,7 @@ namespace AlveRa
     public partial class PluginsView : UserControl
     {
         private static readonly HttpClient client = new HttpClient();
-        private const string UpdateApiUrl = "https://downloader-updates.example/plugins_update.php";
+        private static string UpdateApiUrl => (Environment.GetEnvironmentVariable("ALVERA_API_URL") ?? "https://downloader-updates.example/") + "plugins_update.php";
 
         // CARPETAS: Binarios en AppData, journal JSON portable en Roaming
         private static readonly string RoamingFolder = GetRoamingDataFolder();
