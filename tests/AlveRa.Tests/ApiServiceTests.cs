@@ -2,23 +2,23 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
-using SignInService;
+using WebServices;
 using Xunit;
 
 namespace AlveRa.Tests;
 
 /// <summary>
-/// ApiService against the sign-in stand-in. All in one class: ALVERA_API_URL is process-wide.
+/// ApiService against the web services stand-in. All in one class: ALVERA_API_URL is process-wide.
 /// </summary>
 public class ApiServiceTests : IDisposable
 {
-    private readonly SignInServer _server;
+    private readonly StandInServer _server;
     private readonly ApiService _api = new ApiService();
 
     public ApiServiceTests()
     {
         string url = $"http://127.0.0.1:{FreePort()}/";
-        _server = new SignInServer(url);
+        _server = new StandInServer(url);
         _server.Start();
         Environment.SetEnvironmentVariable("ALVERA_API_URL", url);
     }
