@@ -986,12 +986,10 @@ namespace AlveRa
             if (cleanUrl.Contains("&"))
                 cleanUrl = cleanUrl.Substring(0, cleanUrl.IndexOf('&'));
 
-            // Fuerza el extractor normal de YouTube y prefiere video H.264 con audio M4A
-            string kidsFormat = "bestvideo[vcodec^=avc]+bestaudio[ext=m4a]/best[vcodec^=avc]/best";
-
+            // Fuerza el extractor normal de YouTube y usa el formato elegido en la selección
             string args = $"--newline --progress --no-colors --ffmpeg-location \"{FfmpegPath}\" " +
                           $"--extractor-args \"youtube:player_client=default\" " +
-                          $"-f \"{kidsFormat}\" " +
+                          $"-f \"{formatCmd}\" " +
                           $"--merge-output-format {container} " +
                           $"--parse-metadata \"%(artist,uploader)s:%(artist)s\" " +
                           $" -o \"{outputTemplate}\" --no-overwrites \"{SafeArg(cleanUrl)}\"";
@@ -1040,11 +1038,8 @@ namespace AlveRa
             
             string outputTemplate = Path.Combine(folder, $"TikTok_{cleanArtist} - {cleanSafeTitle}.%(ext)s");
 
-            // Select H.264/AVC video explicitly, falling back to "best" only if avc1 is missing.
-            string tiktokFormat = "bestvideo[vcodec^=avc]+bestaudio[ext=m4a]/best[vcodec^=avc]/best";
-
             string args = $"--ffmpeg-location \"{FfmpegPath}\" " +
-                          $"-f \"{tiktokFormat}\" " +
+                          $"-f \"{formatCmd}\" " +
                           $"--merge-output-format {container} " +
                           $"-o \"{outputTemplate}\" " +
                           $"--no-overwrites \"{SafeArg(url)}\"";
@@ -1066,12 +1061,9 @@ namespace AlveRa
             string folder = GetTargetFolder(false, "Pop");
 
             string outputTemplate = Path.Combine(folder, "%(artist,uploader)s - %(title)s.%(ext)s");
-            
-            // Forces H.264 (AVC) video with M4A audio, falling back to the best available format
-            string robustFormat = "bestvideo[vcodec^=avc]+bestaudio[ext=m4a]/best[vcodec^=avc]/best";
 
             string args = $"--ffmpeg-location \"{FfmpegPath}\" " +
-                          $"-f \"{robustFormat}\" " +
+                          $"-f \"{formatCmd}\" " +
                           $"--merge-output-format {container} " +
                           $"--parse-metadata \"%(artist,uploader)s:%(artist)s\" " +
                           $"-o \"{outputTemplate}\" --no-overwrites \"{SafeArg(url)}\"";
