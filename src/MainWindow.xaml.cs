@@ -548,7 +548,7 @@ namespace AlveRa
                                         // watch URL built from the id is the last fallback.
                                         string itemUrl = obj["url"]?.ToString() ?? obj["webpage_url"]?.ToString() ?? $"https://www.youtube.com/watch?v={id}";
 
-                                        double dur = obj["duration"]?.Value<double>() ?? 0;
+                                        double dur = obj["duration"]?.Value<double?>() ?? 0;
                                         TimeSpan t = TimeSpan.FromSeconds(dur);
                                         // Hours appear only when present. 3725 s gives 01:02:05,
                                         // 125 s gives 02:05, and a missing duration gives 00:00.
@@ -784,12 +784,12 @@ namespace AlveRa
                                         string id = obj["id"]?.ToString() ?? "";
                                         string itemUrl = obj["webpage_url"]?.ToString() ?? url;
                                         
-                                        int resolution = obj["height"]?.Value<int>() ?? 0;
+                                        int resolution = obj["height"]?.Value<int?>() ?? 0;
                                         // Uses the reported height for the label, such as "1920p
                                         // Vertical". A missing or zero height shows "HD Original".
                                         string qualityLabel = resolution > 0 ? $"{resolution}p Vertical" : "HD Original";
 
-                                        double dur = obj["duration"]?.Value<double>() ?? 0;
+                                        double dur = obj["duration"]?.Value<double?>() ?? 0;
                                         TimeSpan t = TimeSpan.FromSeconds(dur);
                                         string durationStr = t.Hours > 0 ? t.ToString(@"hh\:mm\:ss") : t.ToString(@"mm\:ss");
 
@@ -949,7 +949,7 @@ namespace AlveRa
                                         string id = obj["id"]?.ToString() ?? "";
                                         string itemUrl = obj["webpage_url"]?.ToString() ?? cleanUrl;
 
-                                        double dur = obj["duration"]?.Value<double>() ?? 0;
+                                        double dur = obj["duration"]?.Value<double?>() ?? 0;
                                         TimeSpan t = TimeSpan.FromSeconds(dur);
                                         string durationStr = t.Hours > 0 ? t.ToString(@"hh\:mm\:ss") : t.ToString(@"mm\:ss");
 
