@@ -1320,7 +1320,7 @@ namespace AlveRa
 
                 // The .mp3 test comes before the prefix tests, so an MP3 named TikTok_… is grouped
                 // as audio.
-                if (f.FullName.Contains(Path.Combine("Download", "Audio")) || f.Extension.Equals(".mp3", StringComparison.OrdinalIgnoreCase))
+                if (f.FullName.Contains(Path.Combine(DownloadFolder, "Audio")) || f.Extension.Equals(".mp3", StringComparison.OrdinalIgnoreCase))
                 {
                     category = "Audios / Música";
                     iconPath = "pack://application:,,,/Assets/audio.png";
@@ -1335,7 +1335,7 @@ namespace AlveRa
                     category = "Videos Kids (YouTube)";
                     iconPath = "pack://application:,,,/Assets/youtube-kids.png";
                 }
-                else if (f.FullName.Contains(Path.Combine("Download", "Video")) || f.Extension.Equals(".mp4", StringComparison.OrdinalIgnoreCase))
+                else if (f.FullName.Contains(Path.Combine(DownloadFolder, "Video")) || f.Extension.Equals(".mp4", StringComparison.OrdinalIgnoreCase))
                 {
                     category = "Videos Estándar";
                     iconPath = "pack://application:,,,/Assets/video.png";
