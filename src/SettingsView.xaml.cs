@@ -84,18 +84,25 @@ namespace AlveRa
 
         private void BtnOpenFolder_Click(object sender, RoutedEventArgs e)
         {
-            string path = TxtDownloadPath.Text;
-            if (!Directory.Exists(path))
+            try
             {
-                Directory.CreateDirectory(path);
-            }
+                string path = TxtDownloadPath.Text;
+                if (!Directory.Exists(path))
+                {
+                    Directory.CreateDirectory(path);
+                }
 
-            Process.Start(new ProcessStartInfo
+                Process.Start(new ProcessStartInfo
+                {
+                    FileName = path,
+                    UseShellExecute = true,
+                    Verb = "open"
+                });
+            }
+            catch (Exception ex)
             {
-                FileName = path,
-                UseShellExecute = true,
-                Verb = "open"
-            });
+                MessageBox.Show("No se pudo abrir la carpeta: " + ex.Message, "Aviso", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
         }
 
         private void BtnLogoutSettings_Click(object sender, RoutedEventArgs e)
