@@ -42,7 +42,7 @@ namespace AlveRa
         {
             InitializeComponent();
             Directory.CreateDirectory(PluginsFolder);
-            client.DefaultRequestHeaders.UserAgent.ParseAdd("C# App");
+            if (client.DefaultRequestHeaders.UserAgent.Count == 0) client.DefaultRequestHeaders.UserAgent.ParseAdd("C# App");
 
             LoadLocalConfig();
 
@@ -89,6 +89,10 @@ namespace AlveRa
                     UpdatePluginRow("ffplay", TxtVerFfplay, BtnFfplay);
                     UpdatePluginRow("ffprobe", TxtVerFfprobe, BtnFfprobe);
                     TxtStatus.Text = "Verificación de plugins completada.";
+                }
+                else
+                {
+                    TxtStatus.Text = "Error al verificar plugins: el servidor no devolvió datos.";
                 }
             }
             catch (Exception ex)
