@@ -1081,7 +1081,7 @@ namespace AlveRa
         }
 
         // =========================================================================
-        // DESCARGAR AUDIO Y CONVERTIR A MP3 - ALBUM ART & METADATA FIX
+        // DESCARGAR AUDIO Y CONVERTIR A MP3
         // =========================================================================
         private async void BtnDownloadAudio_Click(object sender, RoutedEventArgs e)
         {
