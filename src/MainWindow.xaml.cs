@@ -781,7 +781,6 @@ namespace AlveRa
                                         string niceTitle = rawDescription.Length > 50 ? rawDescription.Substring(0, 47) + "..." : rawDescription;
                                         
                                         string uploader = obj["uploader"]?.ToString() ?? obj["creator"]?.ToString() ?? obj["channel"]?.ToString() ?? "TikTok User";
-                                        string id = obj["id"]?.ToString() ?? "";
                                         string itemUrl = obj["webpage_url"]?.ToString() ?? url;
                                         
                                         int resolution = obj["height"]?.Value<int?>() ?? 0;
@@ -1477,11 +1476,7 @@ namespace AlveRa
         // --- CONFIGURACIÓN EXCLUSIVA DEL USUARIO ---
         private void BtnSettings_Click(object sender, RoutedEventArgs e)
         {
-            string expirationDate = _currentUserExpirationDate;
-            bool separateAudioVideo = _separateAudioVideo;
-            bool organizeByGenre = _organizeByGenre;
-
-            var settingsView = new SettingsView(_currentUserEmail, expirationDate, DownloadFolder, separateAudioVideo, organizeByGenre);
+            var settingsView = new SettingsView(_currentUserEmail, _currentUserExpirationDate, DownloadFolder, _separateAudioVideo, _organizeByGenre);
             settingsView.SaveRequested += (s, args) =>
             {
                 // Capturar valores de la vista antes de cerrarla
